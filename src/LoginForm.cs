@@ -28,7 +28,7 @@ namespace GarmeNix
         /// null until a 2xx reply carrying a "token" field is parsed.
         /// </summary>
         public static string AuthToken { get; set; }
-        private readonly string SERVER_URL = "https://toolbox-server.example";
+        private readonly string SERVER_URL = Environment.GetEnvironmentVariable("TOOLBOX_SERVER_URL") ?? "https://toolbox-server.example";
 
         public LoginForm()
         {

@@ -123,7 +123,7 @@ namespace GarmeNix
                 _beautyForm.Activate();
                 return;
             }
-            _beautyForm = new GarmeNix.Features.BeautyDeployForm(LoginForm.AuthToken, "https://toolbox-server.example");
+            _beautyForm = new GarmeNix.Features.BeautyDeployForm(LoginForm.AuthToken, Environment.GetEnvironmentVariable("TOOLBOX_SERVER_URL") ?? "https://toolbox-server.example");
             // Clearing the field on close lets the next click create a new window.
             _beautyForm.FormClosed += (s, e) =>
             {

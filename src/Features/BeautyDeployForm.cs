@@ -111,9 +111,19 @@ namespace GarmeNix.Features
                 BackColor = Color.FromArgb(45, 45, 48),
                 ForeColor = Color.White
             };
+            _lblPathPreview = new Label
+            {
+                AutoSize = true,
+                Location = new Point(370, 8),
+                ForeColor = Color.FromArgb(120, 120, 120)
+            };
             pathPanel.Controls.Add(lblPath);
             pathPanel.Controls.Add(_cmbDrive);
             pathPanel.Controls.Add(_txtSubPath);
+            pathPanel.Controls.Add(_lblPathPreview);
+            _cmbDrive.SelectedIndexChanged += (s, e) => UpdatePathPreview();
+            _txtSubPath.TextChanged += (s, e) => UpdatePathPreview();
+            UpdatePathPreview();
 
             // 三个组件卡片
             var cardsPanel = new Panel
@@ -429,7 +439,7 @@ namespace GarmeNix.Features
             try
             {
                 Log("拉取服务器清单...");
-                var engine = new DownloadEngine(_serverUrl, _token, "https://deploy-assets.example");
+                var engine = new DownloadEngine(_serverUrl, _token, Environment.GetEnvironmentVariable("DEPLOY_ASSETS_URL") ?? "https://deploy-assets.example");
                 var manifest = await Task.Run(() => engine.FetchManifest());
 
                 // 按组过滤
