@@ -19,14 +19,11 @@ using Xunit;
 public class InstallerTests : IDisposable
 {
     private readonly string _oldDir = Environment.CurrentDirectory;
-    private readonly string _home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
     private const string RunKey = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run";
 
     public InstallerTests() => Environment.CurrentDirectory = Ui.TempDir();
 
     public void Dispose() => Environment.CurrentDirectory = _oldDir;
-
-    private static string Log(StringBuilder log) => log.ToString();
 
     /// <summary>Runs an installer on a pool thread, as BeautyDeployForm does.</summary>
     private static bool Install(InstallerBase installer) => Task.Run(() => installer.InstallAsync()).Result;
@@ -103,18 +100,18 @@ public class InstallerTests : IDisposable
         var installer = new NexusInstaller(config, baseDir, m => log.AppendLine(m));
 
         Assert.False(Install(installer));
-        Assert.Contains("[Nexus] 安装包不存在", Log(log));
+        Assert.Contains("[Nexus] 安装包不存在", log.ToString());
 
         Directory.CreateDirectory(Path.Combine(baseDir, "01_Nexus"));
         File.WriteAllText(Path.Combine(baseDir, "01_Nexus", "Nexus.exe"), "#!/bin/sh\nsleep 10\n");
         Ui.Sh($"chmod +x '{baseDir}/01_Nexus/Nexus.exe'");
         config.Nexus.InstallTimeout = 1;
         Assert.False(Install(installer));
-        Assert.Contains("[Nexus] 安装超时", Log(log));
+        Assert.Contains("[Nexus] 安装超时", log.ToString());
 
         File.WriteAllText(@"D:\桌面美化\Winstep\Nexus.exe", "");
         Assert.True(Install(installer));
-        Assert.Contains("[Nexus] 检测到 Nexus 已安装，跳过安装流程", Log(log));
+        Assert.Contains("[Nexus] 检测到 Nexus 已安装，跳过安装流程", log.ToString());
     }
 
     [Fact]
@@ -144,12 +141,12 @@ public class InstallerTests : IDisposable
 
         Assert.Equal("new", File.ReadAllText(@"D:\桌面美化\Rainmeter/Skins/old.txt"));
         Assert.Equal(new byte[] { 0xFF, 0xFE }, File.ReadAllBytes(ini).Take(2));
-        string text = File.ReadAllText(ini, utf16);
+        string text = File.ReadAllText(ini, utf16).Replace(Environment.NewLine, "\r\n");
         var (w, h) = ResolutionHelper.GetPhysicalResolution();
         int x = (int)(w * 0.2051 / ResolutionHelper.GetScalingFactor());
-        Assert.Contains("[Rainmeter]\r\nLanguage=2052", text.Replace(Environment.NewLine, "\r\n"));
-        Assert.Contains("[Other\\Clock]\r\nActive=0", text.Replace(Environment.NewLine, "\r\n"));
-        Assert.Contains($"[简约桌面\\Visualizer]\r\nActive=1\r\nWindowX={x}", text.Replace(Environment.NewLine, "\r\n"));
+        Assert.Contains("[Rainmeter]\r\nLanguage=2052", text);
+        Assert.Contains("[Other\\Clock]\r\nActive=0", text);
+        Assert.Contains($"[简约桌面\\Visualizer]\r\nActive=1\r\nWindowX={x}", text);
         Assert.Contains("[简约桌面\\倒影时间]", text);
         Assert.Contains("[简约桌面\\Real'sToy]", text);
         Assert.Equal("\"D:\\桌面美化\\Rainmeter\\Rainmeter.exe\"", Registry.GetValue(RunKey, "Rainmeter", null));
@@ -184,7 +181,7 @@ public class InstallerTests : IDisposable
         Assert.Equal("{\"autoStart\":true,\"hideWindow\":true,\"currentLan\":\"en\"}", merged);
 
         Assert.True(Install(installer));
-        Assert.Contains("[巨应壁纸] 检测到 巨应壁纸 已安装，跳过安装流程", Log(log));
+        Assert.Contains("[巨应壁纸] 检测到 巨应壁纸 已安装，跳过安装流程", log.ToString());
         File.Delete(user);
         File.Delete(general);
     }
