@@ -200,6 +200,7 @@ namespace GarmeNix
                             int left = MAX_ATTEMPTS - loginAttempts;
                             lblError.Text = "密码错误（剩余" + left + "次）";
                         }
+                        txtPassword.Enabled = true;
                         txtPassword.SelectAll();
                         txtPassword.Focus();
                     }

@@ -260,6 +260,7 @@ namespace GarmeNix.Features
             _statusTimer.Interval = 2000;
             _statusTimer.Tick += (s, e) => CheckBeautyStatus();
             _statusTimer.Start();
+            this.FormClosed += (s, e) => _statusTimer.Dispose();
         }
 
         private void UpdatePathPreview()
@@ -410,9 +411,10 @@ namespace GarmeNix.Features
             {
                 var drive = _cmbDrive.SelectedItem?.ToString();
                 // This deletes drive\sub-path recursively, which covers the 美化部署 download root and
-                // anything else stored under that sub-path.
+                // anything else stored under that sub-path. A sub-path that names no folder would leave
+                // the drive root, which is never deleted.
                 var path = $@"{drive}\{_txtSubPath.Text}";
-                if (Directory.Exists(path))
+                if (_txtSubPath.Text.Trim(' ', '\\', '/', '.').Length > 0 && Directory.Exists(path))
                 {
                     Directory.Delete(path, true);
                     Log($"✓ 缓存已清理: {path}");

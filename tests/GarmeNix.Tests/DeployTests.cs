@@ -119,6 +119,12 @@ public class DeployTests
             Ui.Click(button);
             Assert.False(Directory.Exists(Path.GetDirectoryName(deployDir)));
             Ui.Click(button);
+            // An empty sub-path leaves the drive root ("drive\", one folder name under Mono), which stays.
+            string driveRoot = Ui.Field<ComboBox>(form, "_cmbDrive").Text + @"\";
+            Directory.CreateDirectory(driveRoot);
+            Ui.Field<TextBox>(form, "_txtSubPath").Text = "";
+            Ui.Click(button);
+            Assert.True(Directory.Exists(driveRoot));
             confirm.Dispose();
             Ui.Pump(() => true);
             Assert.EndsWith("缓存目录不存在" + Environment.NewLine, Ui.Field<TextBox>(form, "_txtLog").Text);

@@ -34,6 +34,8 @@ public class InstallerTests : IDisposable
         foreach (var exe in new[] { @"D:\桌面美化\Winstep\Nexus.exe", @"D:\桌面美化\Rainmeter\Rainmeter.exe", @"D:\桌面美化\LiveWallpaper\LiveWallpaper3.exe" })
             File.WriteAllText(exe, "");
         string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "桌面美化");
+        File.Copy("/bin/sleep", "Rainmeter");
+        var rainmeter = Process.Start(Path.GetFullPath("Rainmeter"), "60");
         using (var server = new Server())
         {
             server.Add("通用/捷熊桌面美化使用说明.txt", "说明");
@@ -46,6 +48,7 @@ public class InstallerTests : IDisposable
             Assert.Equal("说明", File.ReadAllText(Path.Combine(folder, "捷熊桌面美化使用说明.txt")));
             form.Close();
         }
+        rainmeter.Kill();
         Directory.Delete(folder, true);
     }
 
@@ -176,7 +179,8 @@ public class InstallerTests : IDisposable
         string merged = File.ReadAllText(user).Replace(" ", "").Replace("\n", "");
         Assert.Contains("\"Theme\":\"dark\",\"StartWithSystem\":true", merged);
         Assert.Contains("\"Other\":1", merged);
-        Assert.Contains("\"WallpaperSaveDir\":\"D:\\\\LiveWallpaper\"", merged);
+        // No "D:\" folder here, so no D drive: the save folder goes to the first ready drive.
+        Assert.Contains("\"WallpaperSaveDir\":\"/LiveWallpaper\"", merged);
         merged = File.ReadAllText(general).Replace(" ", "").Replace("\n", "");
         Assert.Equal("{\"autoStart\":true,\"hideWindow\":true,\"currentLan\":\"en\"}", merged);
 
@@ -184,5 +188,6 @@ public class InstallerTests : IDisposable
         Assert.Contains("[巨应壁纸] 检测到 巨应壁纸 已安装，跳过安装流程", log.ToString());
         File.Delete(user);
         File.Delete(general);
+        Directory.Delete("/LiveWallpaper", true);
     }
 }

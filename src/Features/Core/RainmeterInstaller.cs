@@ -43,8 +43,9 @@ namespace GarmeNix.Features.Core
                 {
                     LogMsg("启动已安装的 Rainmeter...");
                     LaunchRainmeter(existingExe);
+                    await Task.Delay(5000);
                 }
-                return true;
+                return ProcessHelper.IsProcessRunning("Rainmeter");
             }
             
             // The skins archive is optional and only checked later. A missing portable archive
@@ -299,6 +300,14 @@ namespace GarmeNix.Features.Core
                         if (currentSection == null || (!currentSection.Contains('\\') && currentSection != "Rainmeter") || !writtenSections.Contains(currentSection))
                             newLines.Add(line);
                     }
+                }
+
+                // A file without [Rainmeter] gets the section here, with its Language.
+                if (!writtenSections.Contains("Rainmeter"))
+                {
+                    newLines.Add("");
+                    newLines.Add("[Rainmeter]");
+                    newLines.Add($"Language={sections["Rainmeter"]["Language"]}");
                 }
 
                 // 添加新增的白名单皮肤段

@@ -121,9 +121,9 @@ namespace GarmeNix.Features.Core
             if (tempDir == null)
             {
                 LogMsg("未找到壁纸目录，在D盘创建...");
-                // Used only when no drive has a folder named SaveDirName. This hard-coded path
-                // ignores SaveDirName.
-                tempDir = @"D:\LiveWallpaper";
+                // Used only when no drive has a folder named SaveDirName. This hard-coded name
+                // ignores SaveDirName; without a D drive it goes to the first ready drive.
+                tempDir = Directory.Exists(@"D:\") ? @"D:\LiveWallpaper" : Path.Combine(DriveInfo.GetDrives().First(d => d.IsReady).Name, "LiveWallpaper");
                 Directory.CreateDirectory(tempDir);
             }
 

@@ -10,10 +10,9 @@ namespace GarmeNix.Modules.Reinstall
     {
         public static void Run()
         {
-            var form = new ReinstallForm();
-            // A form shown with ShowDialog is not disposed on close, and this form is not wrapped
-            // in using.
-            form.ShowDialog();
+            // A form shown with ShowDialog is not disposed on close, so it is wrapped in using.
+            using (var form = new ReinstallForm())
+                form.ShowDialog();
         }
     }
 }
@@ -144,9 +143,8 @@ namespace GarmeNix.Modules.Reinstall
 
         private void ShowPage1()
         {
-            // Clear removes the old page's controls without disposing them, so each page switch
-            // leaves the previous labels and fonts undisposed.
-            _contentPanel.Controls.Clear();
+            // Disposing a control also removes it, so the old page's controls are released.
+            while (_contentPanel.Controls.Count > 0) _contentPanel.Controls[0].Dispose();
 
             var lblTitle = new Label();
             lblTitle.Text = "一键重装";
@@ -175,7 +173,7 @@ namespace GarmeNix.Modules.Reinstall
 
         private void ShowPage2()
         {
-            _contentPanel.Controls.Clear();
+            while (_contentPanel.Controls.Count > 0) _contentPanel.Controls[0].Dispose();
 
             var lblTitle = new Label();
             lblTitle.Text = "重装常用软件";
