@@ -98,7 +98,7 @@ namespace GarmeNix
             SetStatus("打开系统优化模块...");
             try
             {
-                GarmeNix.Modules.SysOptimize.SysOptimizeEntry.Run();
+                SysOptimizeEntry.Run();
                 SetStatus("✓ 系统优化模块已关闭");
             }
             catch (Exception ex)
@@ -108,7 +108,7 @@ namespace GarmeNix
             }
         }
 
-        private GarmeNix.Features.BeautyDeployForm _beautyForm;
+        private BeautyDeployForm _beautyForm;
 
         /// <summary>
         /// Non-modal window kept in a field so a second click reuses it instead of opening a
@@ -123,7 +123,7 @@ namespace GarmeNix
                 _beautyForm.Activate();
                 return;
             }
-            _beautyForm = new GarmeNix.Features.BeautyDeployForm(LoginForm.AuthToken, Environment.GetEnvironmentVariable("TOOLBOX_SERVER_URL") ?? "https://toolbox-server.example");
+            _beautyForm = new BeautyDeployForm(LoginForm.AuthToken, Environment.GetEnvironmentVariable("TOOLBOX_SERVER_URL") ?? "https://toolbox-server.example");
             // Clearing the field on close lets the next click create a new window.
             _beautyForm.FormClosed += (s, e) =>
             {
@@ -140,7 +140,7 @@ namespace GarmeNix
             {
                 // Run shows a modal dialog, so the "closed" status below is set only after the
                 // user closes the module. Exceptions raised inside it land in this catch as well.
-                GarmeNix.Modules.NewMachine.NewMachineEntry.Run();
+                NewMachineEntry.Run();
                 SetStatus("✓ 新机开荒模块已关闭");
             }
             catch (Exception ex)
@@ -157,7 +157,7 @@ namespace GarmeNix
             SetStatus("打开系统工具箱模块...");
             try
             {
-                GarmeNix.Modules.SystemToolbox.SystemToolboxEntry.Run();
+                SystemToolboxEntry.Run();
                 SetStatus("✓ 系统工具箱模块已关闭");
             }
             catch (Exception ex)
@@ -172,7 +172,7 @@ namespace GarmeNix
             SetStatus("打开重装系统模块...");
             try
             {
-                GarmeNix.Modules.Reinstall.ReinstallEntry.Run();
+                ReinstallEntry.Run();
                 SetStatus("✓ 重装系统模块已关闭");
             }
             catch (Exception ex)

@@ -28,7 +28,7 @@ namespace GarmeNix
         /// </summary>
         private static Assembly OnResolveAssembly(object sender, ResolveEventArgs args)
         {
-            string assemblyName = new System.Reflection.AssemblyName(args.Name).Name;
+            string assemblyName = new AssemblyName(args.Name).Name;
             string resName = "GarmeNix.Lib." + assemblyName + ".dll";
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resName))
             {

@@ -232,28 +232,28 @@ namespace GarmeNix.Features.Core
             try
             {
                 var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string wpDir = System.IO.Path.Combine(localAppData, "LiveWallpaper3");
-                System.IO.Directory.CreateDirectory(wpDir);
+                string wpDir = Path.Combine(localAppData, "LiveWallpaper3");
+                Directory.CreateDirectory(wpDir);
                 
-                string cfgPath = System.IO.Path.Combine(wpDir, "Client.Apps.Configs.General.json");
+                string cfgPath = Path.Combine(wpDir, "Client.Apps.Configs.General.json");
                 
                 // 读取已有配置（如果存在）
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                 // Merge order: these defaults, then every key from an existing file, then
                 // autoStart and hideWindow forced to true. currentLan is only a default and keeps
                 // any existing value.
-                var configDict = new System.Collections.Generic.Dictionary<string, object>
+                var configDict = new Dictionary<string, object>
                 {
                     ["autoStart"] = true,
                     ["hideWindow"] = true,
                     ["currentLan"] = "zh",
                 };
                 
-                if (System.IO.File.Exists(cfgPath))
+                if (File.Exists(cfgPath))
                 {
                     try
                     {
-                        var existing = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(System.IO.File.ReadAllText(cfgPath));
+                        var existing = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(cfgPath));
                         if (existing != null)
                         {
                             foreach (var kv in existing)
@@ -266,7 +266,7 @@ namespace GarmeNix.Features.Core
                 configDict["autoStart"] = true;
                 configDict["hideWindow"] = true;
                 
-                System.IO.File.WriteAllText(cfgPath, FormatJson(serializer.Serialize(configDict)));
+                File.WriteAllText(cfgPath, FormatJson(serializer.Serialize(configDict)));
                 LogMsg($"General.json配置完成: autoStart=true, hideWindow=true ({cfgPath})");
             }
             catch (Exception ex)
@@ -283,47 +283,47 @@ namespace GarmeNix.Features.Core
         {
             try
             {
-                string settingsPath = System.IO.Path.Combine(
+                string settingsPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "LiveWallpaper", "Config", "userSetting.json");
 
                 // 等壁纸程序初始化生成 userSetting.json
                 int retries = 10;
-                while (!System.IO.File.Exists(settingsPath) && retries-- > 0)
+                while (!File.Exists(settingsPath) && retries-- > 0)
                     System.Threading.Thread.Sleep(1000);
 
-                if (!System.IO.File.Exists(settingsPath))
+                if (!File.Exists(settingsPath))
                 {
                     LogMsg("userSetting.json 不存在，跳过配置");
                     return;
                 }
 
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                string json = System.IO.File.ReadAllText(settingsPath);
-                var data = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(json);
+                string json = File.ReadAllText(settingsPath);
+                var data = serializer.Deserialize<Dictionary<string, object>>(json);
 
                 if (data == null)
-                    data = new System.Collections.Generic.Dictionary<string, object>();
+                    data = new Dictionary<string, object>();
 
                 // 更新 General.StartWithSystem
-                if (!data.TryGetValue("General", out var genObj) || !(genObj is System.Collections.Generic.Dictionary<string, object>))
+                if (!data.TryGetValue("General", out var genObj) || !(genObj is Dictionary<string, object>))
                 {
-                    data["General"] = new System.Collections.Generic.Dictionary<string, object>();
+                    data["General"] = new Dictionary<string, object>();
                     genObj = data["General"];
                 }
-                var gen = genObj as System.Collections.Generic.Dictionary<string, object>;
+                var gen = genObj as Dictionary<string, object>;
                 gen["StartWithSystem"] = true;
 
                 // 更新 Wallpaper.WallpaperSaveDir
-                if (!data.TryGetValue("Wallpaper", out var wpObj) || !(wpObj is System.Collections.Generic.Dictionary<string, object>))
+                if (!data.TryGetValue("Wallpaper", out var wpObj) || !(wpObj is Dictionary<string, object>))
                 {
-                    data["Wallpaper"] = new System.Collections.Generic.Dictionary<string, object>();
+                    data["Wallpaper"] = new Dictionary<string, object>();
                     wpObj = data["Wallpaper"];
                 }
-                var wpSection = wpObj as System.Collections.Generic.Dictionary<string, object>;
+                var wpSection = wpObj as Dictionary<string, object>;
                 wpSection["WallpaperSaveDir"] = wallpaperDir;
 
-                System.IO.File.WriteAllText(settingsPath, FormatJson(serializer.Serialize(data)));
+                File.WriteAllText(settingsPath, FormatJson(serializer.Serialize(data)));
                 LogMsg($"userSetting.json 配置完成: StartWithSystem=true, SaveDir={wallpaperDir}");
             }
             catch (Exception ex)
