@@ -123,7 +123,7 @@ namespace GarmeNix
 
         private void TxtPassword_KeyPress(object sender, KeyPressEventArgs e)
         {
-            if (e.KeyChar == (char)13)
+            if (e.KeyChar == (char)Keys.Enter)
             {
                 // Marking the key handled stops the default beep and keeps a second Enter press
                 // from reaching the box.

@@ -94,7 +94,7 @@ namespace GarmeNix.Modules.Reinstall
             _navItem2.Text = "  重装常用软件";
             _navItem2.Font = new Font("微软雅黑", 10F);
             _navItem2.ForeColor = _textLight;
-            _navItem2.BackColor = Color.FromArgb(21, 101, 192);
+            _navItem2.BackColor = _navBg;
             _navItem2.Size = new Size(200, 45);
             _navItem2.Location = new Point(0, 125);
             _navItem2.TextAlign = ContentAlignment.MiddleLeft;
@@ -130,12 +130,12 @@ namespace GarmeNix.Modules.Reinstall
             if (index == 1)
             {
                 _navItem1.BackColor = Color.FromArgb(30, 136, 229);
-                _navItem2.BackColor = Color.FromArgb(21, 101, 192);
+                _navItem2.BackColor = _navBg;
                 ShowPage1();
             }
             else
             {
-                _navItem1.BackColor = Color.FromArgb(21, 101, 192);
+                _navItem1.BackColor = _navBg;
                 _navItem2.BackColor = Color.FromArgb(30, 136, 229);
                 ShowPage2();
             }
