@@ -534,7 +534,6 @@ namespace GarmeNix.Features
                         deployDir,
                         cts.Token);
                 }
-                string baseDir = deployDir;
 
                 if (_cancelRequested)
                 {
@@ -551,9 +550,9 @@ namespace GarmeNix.Features
                 var config = new AppConfig();
                 var installers = new InstallerBase[]
                 {
-                    new NexusInstaller(config, baseDir, msg => { Log(msg); UpdateChannelStatus(0, msg); }),
-                    new RainmeterInstaller(config, baseDir, msg => { Log(msg); UpdateChannelStatus(1, msg); }),
-                    new WallpaperInstaller(config, baseDir, msg => { Log(msg); UpdateChannelStatus(2, msg); })
+                    new NexusInstaller(config, deployDir, msg => { Log(msg); UpdateChannelStatus(0, msg); }),
+                    new RainmeterInstaller(config, deployDir, msg => { Log(msg); UpdateChannelStatus(1, msg); }),
+                    new WallpaperInstaller(config, deployDir, msg => { Log(msg); UpdateChannelStatus(2, msg); })
                 };
 
                 Log("========== 开始并发安装三个组件 ==========");
@@ -598,7 +597,7 @@ namespace GarmeNix.Features
                             @"D:\桌面美化\Rainmeter\Rainmeter.exe",
                             "Rainmeter 雨滴", "");
                         Helpers.ShortcutHelper.CopyToDesktop(
-                            Path.Combine(baseDir, "通用", "捷熊桌面美化使用说明.txt"),
+                            Path.Combine(deployDir, "通用", "捷熊桌面美化使用说明.txt"),
                             "捷熊桌面美化使用说明.txt");
                         Helpers.ShortcutHelper.OrganizeBeautyFolder();
                         Helpers.ShortcutHelper.RefreshDesktop();

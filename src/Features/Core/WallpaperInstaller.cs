@@ -171,12 +171,11 @@ namespace GarmeNix.Features.Core
 
             // 8. 最小化巨应壁纸窗口
             LogMsg("最小化壁纸窗口...");
-            string windowTitle = cfg.WindowTitle;
             // Tries up to 10 times at 500 ms intervals, about 5 seconds in all. If no window with
             // this exact title appears, the window is left as it is without any log message.
             for (int i = 0; i < 10; i++)
             {
-                IntPtr hwnd = FindWindowW(null, windowTitle);
+                IntPtr hwnd = FindWindowW(null, cfg.WindowTitle);
                 if (hwnd != IntPtr.Zero)
                 {
                     ShowWindow(hwnd, 6);
